@@ -363,7 +363,7 @@ namespace BelmeZa
 		internal override void Draw(int aSubMeshId, ref MeshInfo aMeshVertexInfo)
 		{
 			List<AnimInfo.MatrixAnimationFrame> frames = m_AnimInfo.m_MatrixAnimationFrameVec[m_FrameIndex].m_Frames;
-			int instanceCount = m_AnimInfo.m_MatrixAnimationFrameVec[m_FrameIndex].m_InstanceCount;
+			int instanceCount = (int)m_AnimInfo.m_MatrixAnimationFrameVec[m_FrameIndex].m_InstanceCount;
 			int trianglesIndex = 0;
 			m_Quads.Resize(instanceCount);
 			m_Triangles.Resize(instanceCount * 6);
