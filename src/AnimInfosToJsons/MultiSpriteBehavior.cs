@@ -79,7 +79,7 @@ namespace BelmeZa
 
         public bool Init (TextureAtlas aAtlas, RData aAnimRData)
         {
-            if (aAtlas != null && false == RData.ContainsData (aAnimRData))
+            if (aAtlas != null && RData.ContainsData (aAnimRData))
             {
                 if (m_Mesh == null)
                 {

@@ -132,8 +132,6 @@ namespace BelmeZa
 
         private void Reset()
         {
-            RecalcPositions();
-
             // Force trigger to set first cell to sprite
             if (m_AnimTimeScale > 0)
             {
@@ -145,6 +143,8 @@ namespace BelmeZa
                 m_AnimPosition = m_AnimInfo.m_AnimLen;
                 TriggerLastFrame(false);
             }
+
+            RecalcPositions();
         }
 
         private bool RecalcPositions()
