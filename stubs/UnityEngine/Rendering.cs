@@ -91,6 +91,7 @@ namespace UnityEngine
 
     public sealed class Shader : Object
     {
+        // Named as the property, so that an asset's {"name": "..."} builds the Shader.
         public Shader(string name)
         {
             this.name = name;
