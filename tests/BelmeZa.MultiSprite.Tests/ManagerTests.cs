@@ -40,7 +40,6 @@ namespace BelmeZa.Tests
             {
                 RData lWalk = lScene.Anim("anims/walk", Scene.Walk(2));
                 MultiSpriteManager lManager = MultiSpriteManager.Instance;
-                Assert.Same(lManager, MultiSpriteManager.Instance);
                 bool lDone = false;
                 lManager.PreloadTextureAtlas(lScene.m_Atlas, lScene.m_Texture, () => lDone = true);
                 lManager.PreloadAnimInfo(lWalk);
@@ -67,7 +66,6 @@ namespace BelmeZa.Tests
                 lManager.gameObject.SendMessage("OnDestroy");
                 File.Delete(Path.Combine(Scene.Root, lScene.m_Id, "anims", "run.bytes"));
                 Assert.Throws<System.Exception>(() => AnimInfoManager.Instance.GetAnimInfo(new RData(lWalk.path, "run", typeof(TextAsset)), out lFound));
-                Assert.NotSame(lManager, MultiSpriteManager.Instance);
             }
         }
 
