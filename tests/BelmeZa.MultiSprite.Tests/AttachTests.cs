@@ -127,16 +127,20 @@ namespace BelmeZa.Tests
                 Assert.Equal(new Color32(0, 0, 0, 0), Scene.MeshOf(lBody).colors32[4]);
 
                 lBody.SetMultiSpriteColor(new Color(1, 0, 0, 1), false);
-                lBody.SetFrame(0);
                 Scene.Step(lBody);
                 Assert.Equal(new Color32(255, 0, 0, 255), Scene.MeshOf(lBody).colors32[0]);
                 Assert.Equal(new Color32(0, 0, 0, 0), Scene.MeshOf(lBody).colors32[4]);
 
                 lBody.SetMultiSpriteColor(new Color(0, 0, 1, 1), true);
-                lBody.SetFrame(0);
                 Scene.Step(lBody);
                 Assert.Equal(new Color32(0, 0, 255, 255), Scene.MeshOf(lBody).colors32[0]);
                 Assert.Equal(new Color32(0, 0, 255, 255), Scene.MeshOf(lBody).colors32[4]);
+
+                // A still sprite with nothing attached is redrawn in the new colour.
+                MultiSpriteBehavior lStill = lScene.Create(lArm, false);
+                lStill.SetMultiSpriteColor(new Color(0, 0, 1, 1), false);
+                Scene.Step(lStill);
+                Assert.Equal(new Color32(0, 0, 255, 255), Scene.MeshOf(lStill).colors32[0]);
             }
         }
     }

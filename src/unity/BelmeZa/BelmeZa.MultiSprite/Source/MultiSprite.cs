@@ -918,6 +918,7 @@ namespace BelmeZa
 		public void SetMultiSpriteColor(Color aColor, bool aRecursiveInAttachPoints)
 		{
 			SetOverrideColorEffect(aColor, aRecursiveInAttachPoints);
+			m_Dirty = true;
 		}
 
 		internal override void SetFrameColorEffect(Color aColor)
