@@ -3,6 +3,7 @@
 // "path.png" a Texture2D sized from the PNG header (no pixels are read), "path.json" a ScriptableObject
 // of the asked type. The same asset object is returned for the same file and type; a missing file gives null.
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
@@ -56,14 +57,9 @@ namespace UnityEngine
             if (aType == typeof(Texture2D))
             {
                 // IHDR: width and height, big-endian, at bytes 16 and 20.
-                return new Texture2D(ReadBigEndian(lBytes, 16), ReadBigEndian(lBytes, 20));
+                return new Texture2D(BinaryPrimitives.ReadInt32BigEndian(lBytes.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(lBytes.AsSpan(20)));
             }
             return (Object)JsonSerializer.Deserialize(lBytes, aType, new JsonSerializerOptions { IncludeFields = true });
-        }
-
-        private static int ReadBigEndian(byte[] aBytes, int aOffset)
-        {
-            return (aBytes[aOffset] << 24) | (aBytes[aOffset + 1] << 16) | (aBytes[aOffset + 2] << 8) | aBytes[aOffset + 3];
         }
     }
 
