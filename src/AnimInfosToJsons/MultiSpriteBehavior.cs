@@ -33,6 +33,8 @@ namespace BelmeZa
         [SerializeField]
         private float m_AnimTimeScale = 1.0f;
 
+        private bool m_ResolutionScaled;
+
         private static TaggedLogger m_Logger = TaggedLogger.Get (typeof (MultiSpriteBehavior).ToString ());
 
         public bool PlayOnStart
@@ -153,8 +155,9 @@ namespace BelmeZa
 				if (false == m_PlayOnStart || false == Application.isPlaying)
 					m_MultiSprite.Draw ();
 
-                if (MultiSprite.UseMultiSpriteResolution ())
+                if (MultiSprite.UseMultiSpriteResolution () && false == m_ResolutionScaled)
                 {
+                    m_ResolutionScaled = true;
                     float aInitialReferenceHeight = ResolutionIglooConfig.ResolutionData[0].m_ReferenceHeight;
                     float aCurrentReferenceHeight = ResolutionIglooConfig.CurrentResolutionData.m_ReferenceHeight;
                     if (aInitialReferenceHeight != aCurrentReferenceHeight && aInitialReferenceHeight != 0 && aCurrentReferenceHeight != 0)

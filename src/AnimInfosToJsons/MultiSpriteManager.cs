@@ -121,7 +121,7 @@ namespace BelmeZa
 			AnimInfo aAnimInfo = AnimInfoManager.Instance.GetAnimInfo (aAnimInfoRData, out aAnimRData);
             aAnimInfoRData.Dispose();
 
-            AddAnimInfoToDictionary(aAnimRData, aAnimInfo);
+            AddAnimInfoToDictionary(aAnimInfoRData, aAnimInfo);
 
             if (aCompleteCallback != null)
                 aCompleteCallback ();

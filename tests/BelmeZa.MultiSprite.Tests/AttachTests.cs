@@ -101,8 +101,10 @@ namespace BelmeZa.Tests
                 {
                     Assert.Equal(0, lBody.GetCurrentFrame("leg"));
                     Assert.Equal(0, lBody.GetFrameCount("arm/leg"));
+                    Assert.Equal(0, lBody.GetCurrentFrame("hat/feather"));
                 });
                 Assert.Contains("Children not found: leg.", lLog);
+                Assert.Contains("Children not found: hat/feather.", lLog);
                 Assert.Contains("Children not found: arm/leg.", lLog);
                 Assert.False(lBody.AttachMultiSprite("leg", new GameObject("leg"), 0));
                 Assert.False(lBody.DetachMultiSprite("leg"));

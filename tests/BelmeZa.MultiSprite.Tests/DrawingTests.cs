@@ -74,9 +74,14 @@ namespace BelmeZa.Tests
                 RData lWalk = lScene.Anim("anims/walk", Scene.Walk(4));
                 RData lRun = lScene.Anim("anims/run", Scene.Iwa(new[] { new[] { new Inst(0, 0, 300) }, new[] { new Inst(0, 0, 400) } }));
                 MultiSpriteBehavior lSprite = lScene.Create(lWalk, false);
+                RData lFound;
+                AnimInfo lWalkInfo = AnimInfoManager.Instance.GetAnimInfo(lWalk, out lFound);
+                AnimInfoManager.Instance.ReleaseAnimInfo(lWalkInfo);
 
                 lSprite.Play("run", AnimationController.PlayMode.PLAYMODE_LOOP);
                 Scene.Step(lSprite);
+                // The animation played before is released: its last user, it is unloaded.
+                Assert.Null(lWalkInfo.m_FramePool);
                 Assert.Equal(lRun, lSprite.AnimRData);
                 Assert.Equal(2, lSprite.GetFrameCount());
                 Scene.AssertXY(Scene.MeshOf(lSprite), 0, 0, 3);

@@ -115,6 +115,9 @@ namespace BelmeZa.Tests
                     MultiSpriteBehavior lSprite = lScene.Create(new RData(lScene.m_Id + "/anims", "walk", typeof(TextAsset)), false);
                     Assert.Equal(2, lSprite.GetComponent<MeshFilter>().mesh.vertices.Length / 4);
                     Assert.Equal(Vector3.one * 2, lSprite.transform.localScale);
+                    // Initialised again, it is not scaled again.
+                    lSprite.Init(lScene.m_Atlas, lScene.m_Texture, lSprite.AnimRData);
+                    Assert.Equal(Vector3.one * 2, lSprite.transform.localScale);
 
                     // An attached GameObject is scaled by the inverse ratio, its z offset too.
                     Transform lChild = new GameObject("child").transform;
@@ -127,6 +130,19 @@ namespace BelmeZa.Tests
                     Assert.Equal(lLow, lSprite.AnimRData);
                     lSprite.Play("walk", AnimationController.PlayMode.PLAYMODE_LOOP);
                     Assert.Equal(lScene.m_Id + "/anims/Low/Anims", lSprite.AnimRData.path);
+
+                    // Preloaded, then unloaded by the same RData: released from the resolution's folder.
+                    RData lRun = new RData(lScene.m_Id + "/anims", "run", typeof(TextAsset));
+                    MultiSpriteManager.Instance.PreloadAnimInfo(lRun);
+                    RData lFound;
+                    AnimInfo lRunInfo = AnimInfoManager.Instance.GetAnimInfo(lRun, out lFound);
+                    AnimInfoManager.Instance.ReleaseAnimInfo(lRunInfo);
+                    MultiSpriteManager.Instance.UnloadAnimInfo(lRun);
+                    Assert.Null(lRunInfo.m_FramePool);
+                    // Unloaded, it is not released again when the manager unloads all.
+                    AnimInfo lHeld = AnimInfoManager.Instance.GetAnimInfo(lRun, out lFound);
+                    MultiSpriteManager.Instance.gameObject.SendMessage("OnDestroy");
+                    Assert.NotNull(lHeld.m_FramePool);
                 }
                 finally
                 {

@@ -109,6 +109,11 @@ namespace BelmeZa
 
         public void ReleaseAnimInfo(RData aAnimRData)
         {
+            // An RData asked of GetAnimInfo is held under the current resolution's, as GetAnimInfo found it.
+            if (!m_AnimInfos.ContainsKey(aAnimRData) && MultiSprite.UseMultiSpriteResolution())
+            {
+                aAnimRData = GetRDataWithCurrentResolution(aAnimRData.path, aAnimRData.name, aAnimRData.type);
+            }
             if (m_AnimInfos.ContainsKey(aAnimRData))
             {
                 AnimInfoCount animInfoCount = m_AnimInfos[aAnimRData];

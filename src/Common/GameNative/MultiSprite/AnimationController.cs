@@ -119,11 +119,11 @@ namespace BelmeZa
                 for (int j = 0; j < m_AnimInfo.m_FramePool.Count; j++)
                 {
                     AnimInfo.KeyFrame framePool = m_AnimInfo.m_FramePool[j];
-                    if (framePool.m_Data.m_Index == aFrameIndex)
+                    if (framePool.m_CurveIndex == i && framePool.m_Data.m_Index == aFrameIndex)
                     {
-                        arLoopAnim.m_CurrentFrame = (ushort)framePool.m_Data.m_Index;
+                        arLoopAnim.m_CurrentFrame = (ushort)j;
                         m_AnimPosition = framePool.m_Time;
-                        m_MultiSprite.SetFrame(arLoopAnim.m_CurrentFrame);
+                        m_MultiSprite.SetFrame((ushort)framePool.m_Data.m_Index);
                         break;
                     }
                 }

@@ -177,6 +177,7 @@ namespace BelmeZa
 		private void LoadAnim(AnimInfo aAnimInfo)
 		{
 			var pAttachDisplayObject = TransferMultiSpriteAttachables(aAnimInfo);
+			UnloadAnim();
 			
 			m_AnimInfo = aAnimInfo;
 			m_AnimController = new AnimationController(this, m_AnimInfo, m_AnimTimeScale);
@@ -301,7 +302,7 @@ namespace BelmeZa
 				return null;
 			}
 			
-			if (pathParts.Length == 1)
+			if (pathParts.Length == 1 || m_AttachDisplayObject[idx] == null)
 			{
 				return m_AttachDisplayObject[idx];
 			}
