@@ -199,6 +199,8 @@ namespace BelmeZa
         private void OnDestroy ()
         {
             GetComponent<MeshFilter> ().mesh = null;
+            if (m_Mesh != null)
+                DestroyImmediate (m_Mesh);
             m_Mesh = null;
 
             if (m_MultiSprite != null)
@@ -474,6 +476,7 @@ namespace BelmeZa
 
         public void SetMultiSpriteColor(Color aColor, bool aRecursiveInAttachPoints)
         {
+            ValidateInit();
             m_MultiSprite.SetMultiSpriteColor(aColor, aRecursiveInAttachPoints);
         }
 

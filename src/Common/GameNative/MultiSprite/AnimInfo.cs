@@ -216,6 +216,7 @@ namespace BelmeZa
                         ushort lPrevPool = NULL_KEY;
 
                         m_FramePool = new List<KeyFrame>(m_MatrixAnimationFrameVec.Count);
+                        m_AnimationGlobalMinMax = new float[] { float.MaxValue, float.MaxValue, float.MinValue, float.MinValue };
 
                         for (int i = 0; i < m_FrameCount; i++)
                         {
@@ -319,9 +320,9 @@ namespace BelmeZa
 
                         // -------------- Attach Point -----------------------
                         byte lNumberOfAttachPoint = br.ReadByte();
-                        m_AttachPointIndex.Clear();
-                        m_AttachPointIndex_Inverse.Clear();
-                        m_AttachPointOffset.Clear();
+                        m_AttachPointIndex = new Dictionary<string, short>();
+                        m_AttachPointIndex_Inverse = new Dictionary<short, string>();
+                        m_AttachPointOffset = new List<Vector2>();
                         for (byte k = 0; k < lNumberOfAttachPoint; k++)
                         {
                             ushort lStrLen = br.ReadUInt16();

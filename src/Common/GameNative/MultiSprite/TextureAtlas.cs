@@ -40,7 +40,11 @@ namespace BelmeZa
             m_AtlasRData = aAtlasRData;
             m_TextureRData = aTextureRData;
             m_Texture = (Texture2D)aTextureRData.target;
-            m_Material = new Material(MultiSprite.GetDefaultShader());
+            // A reload keeps the material that the renderers already hold.
+            if (m_Material == null)
+            {
+                m_Material = new Material(MultiSprite.GetDefaultShader());
+            }
             m_Material.mainTexture = m_Texture;
 
             using (EndianBinaryReader lReader = new EndianBinaryReader(new MemoryStream(lAtlasTextAsset.bytes)))

@@ -62,6 +62,7 @@ namespace BelmeZa
         public override void Destroy()
         {
             m_Sprite = null;
+            Object.DestroyImmediate(m_Material);
             m_Material = null;
         }
         
