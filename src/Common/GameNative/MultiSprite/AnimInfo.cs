@@ -191,7 +191,7 @@ namespace BelmeZa
                         ushort Version = br.ReadUInt16();
                         if (Version < 7 || Version > 8)
                         {
-                            throw new Exception($"This implementation can only read iwa version between {7} and {8}, but file is: {Version}.");
+                            throw new Exception($"This implementation can only read iwa version between 7 and 8, but file is: {Version}.");
                         }
 
                         bool lUseShortMatrix = false;
@@ -201,7 +201,7 @@ namespace BelmeZa
                         m_RealFrameCount = br.ReadUInt32();
 
                         m_FPS = br.ReadByte();
-                        float lFPS_toFloat = 1.0f / Convert.ToSingle(m_FPS);
+                        float lFPS_toFloat = 1.0f / m_FPS;
 
                         // Compute Real anim length base on frame count and fps
                         m_AnimLen = m_RealFrameCount * lFPS_toFloat;
@@ -226,7 +226,7 @@ namespace BelmeZa
                             MatrixAnimationFrameArray lFrameVec = m_MatrixAnimationFrameVec[i];
 
                             ushort lInstanceCount = br.ReadUInt16();
-                            lFrameVec.m_InstanceCount = Convert.ToUInt32(lInstanceCount);
+                            lFrameVec.m_InstanceCount = lInstanceCount;
 
                             for (int j = 0; j < 4; j++)
                                 lFrameVec.m_MinMax[j] = br.ReadSingle();
@@ -263,19 +263,19 @@ namespace BelmeZa
 
                                 if (lUseShortMatrix)
                                 {
-                                    short[] v1 = new short[6];
+                                    short[] lShortMatrix = new short[6];
                                     for (int k = 0; k < 6; k++)
                                     {
-                                        v1[k] = br.ReadInt16();
+                                        lShortMatrix[k] = br.ReadInt16();
                                     }
 
                                     for (int k = 0; k < 4; k++)
                                     {
-                                        lInstance.m_Mat[k] = v1[k] * (1f / 2048f);
+                                        lInstance.m_Mat[k] = lShortMatrix[k] * (1f / 2048f);
                                     }
 
-                                    lInstance.m_Mat[4] = v1[4];
-                                    lInstance.m_Mat[5] = v1[5];
+                                    lInstance.m_Mat[4] = lShortMatrix[4];
+                                    lInstance.m_Mat[5] = lShortMatrix[5];
                                 }
                                 else
                                 {
@@ -333,12 +333,12 @@ namespace BelmeZa
                             m_AttachPointIndex_Inverse.Add(lIndex, new String(lCharStr));
                             short lOffsetX = br.ReadInt16();
                             short lOffsetY = br.ReadInt16();
-                            m_AttachPointOffset.Add(new Vector2(Convert.ToSingle(lOffsetX), Convert.ToSingle(lOffsetY)));
+                            m_AttachPointOffset.Add(new Vector2(lOffsetX, lOffsetY));
                         }
                         if (Version >= 8)
                         {
-                            ushort aDynAttachPointinfoSize = br.ReadUInt16();
-                            for (int i = 0; i < aDynAttachPointinfoSize; i++)
+                            ushort lDynAttachPointInfoSize = br.ReadUInt16();
+                            for (int i = 0; i < lDynAttachPointInfoSize; i++)
                             {
                                 string lName = br.ReadString();
                                 ushort lType = br.ReadUInt16();
@@ -398,28 +398,28 @@ namespace BelmeZa
 
             foreach (MatrixAnimationFrameArray frame in m_MatrixAnimationFrameVec)
             {
-                foreach (MatrixAnimationFrame frame2 in frame.m_Frames)
+                foreach (MatrixAnimationFrame instance in frame.m_Frames)
                 {
-                    matrixAnimationHomogenous_Local[0] = frame2.m_Mat[0];
-                    matrixAnimationHomogenous_Local[1] = frame2.m_Mat[1];
+                    matrixAnimationHomogenous_Local[0] = instance.m_Mat[0];
+                    matrixAnimationHomogenous_Local[1] = instance.m_Mat[1];
                     matrixAnimationHomogenous_Local[2] = 0;
 
-                    matrixAnimationHomogenous_Local[3] = frame2.m_Mat[2];
-                    matrixAnimationHomogenous_Local[4] = frame2.m_Mat[3];
+                    matrixAnimationHomogenous_Local[3] = instance.m_Mat[2];
+                    matrixAnimationHomogenous_Local[4] = instance.m_Mat[3];
                     matrixAnimationHomogenous_Local[5] = 0;
 
-                    matrixAnimationHomogenous_Local[6] = frame2.m_Mat[4];
-                    matrixAnimationHomogenous_Local[7] = frame2.m_Mat[5];
+                    matrixAnimationHomogenous_Local[6] = instance.m_Mat[4];
+                    matrixAnimationHomogenous_Local[7] = instance.m_Mat[5];
                     matrixAnimationHomogenous_Local[8] = 1;
 
                     scaledMatrixAnimationHomogenous_Local = MultiSpriteMat3x3.Multiply(homogenousTransformToUnityIdentity, matrixAnimationHomogenous_Local);
 
-                    frame2.m_ScaledMat[0] = scaledMatrixAnimationHomogenous_Local[0];
-                    frame2.m_ScaledMat[1] = scaledMatrixAnimationHomogenous_Local[1];
-                    frame2.m_ScaledMat[2] = scaledMatrixAnimationHomogenous_Local[3];
-                    frame2.m_ScaledMat[3] = scaledMatrixAnimationHomogenous_Local[4];
-                    frame2.m_ScaledMat[4] = scaledMatrixAnimationHomogenous_Local[6];
-                    frame2.m_ScaledMat[5] = scaledMatrixAnimationHomogenous_Local[7];
+                    instance.m_ScaledMat[0] = scaledMatrixAnimationHomogenous_Local[0];
+                    instance.m_ScaledMat[1] = scaledMatrixAnimationHomogenous_Local[1];
+                    instance.m_ScaledMat[2] = scaledMatrixAnimationHomogenous_Local[3];
+                    instance.m_ScaledMat[3] = scaledMatrixAnimationHomogenous_Local[4];
+                    instance.m_ScaledMat[4] = scaledMatrixAnimationHomogenous_Local[6];
+                    instance.m_ScaledMat[5] = scaledMatrixAnimationHomogenous_Local[7];
                 }
             }
         }
