@@ -353,12 +353,12 @@ namespace BelmeZa
             uint i = 0;
             foreach (AnimInfo.AnimCurve animCurve in m_AnimInfo.m_AnimCurves)
             {
-                ushort best = animCurve.m_KeyFrameHorizontalHead;
-                ushort ii = AnimInfo.NULL_KEY;
-                while (best != AnimInfo.NULL_KEY)
+                ushort curr = animCurve.m_KeyFrameHorizontalHead;
+                ushort last = AnimInfo.NULL_KEY;
+                while (curr != AnimInfo.NULL_KEY)
                 {
-                    ii = best;
-                    best = m_AnimInfo.m_FramePool[best].m_KeyRight;
+                    last = curr;
+                    curr = m_AnimInfo.m_FramePool[curr].m_KeyRight;
                 }
 
                 if (i >= m_AnimRun.Length)
@@ -367,8 +367,8 @@ namespace BelmeZa
                     break;
                 }
 
-                if (m_AnimRun[i].m_Trigger && ii < m_AnimInfo.m_FramePool.Count)
-                    m_MultiSprite.SetFrame((ushort)m_AnimInfo.m_FramePool[ii].m_Data.m_Index);
+                if (m_AnimRun[i].m_Trigger && last < m_AnimInfo.m_FramePool.Count)
+                    m_MultiSprite.SetFrame((ushort)m_AnimInfo.m_FramePool[last].m_Data.m_Index);
                 i++;
             }
 
