@@ -158,12 +158,12 @@ namespace BelmeZa
                 if (MultiSprite.UseMultiSpriteResolution () && false == m_ResolutionScaled)
                 {
                     m_ResolutionScaled = true;
-                    float aInitialReferenceHeight = ResolutionIglooConfig.ResolutionData[0].m_ReferenceHeight;
-                    float aCurrentReferenceHeight = ResolutionIglooConfig.CurrentResolutionData.m_ReferenceHeight;
-                    if (aInitialReferenceHeight != aCurrentReferenceHeight && aInitialReferenceHeight != 0 && aCurrentReferenceHeight != 0)
+                    float initialReferenceHeight = ResolutionIglooConfig.ResolutionData[0].m_ReferenceHeight;
+                    float currentReferenceHeight = ResolutionIglooConfig.CurrentResolutionData.m_ReferenceHeight;
+                    if (initialReferenceHeight != currentReferenceHeight && initialReferenceHeight != 0 && currentReferenceHeight != 0)
                     {
-                        float aRatio = aInitialReferenceHeight / aCurrentReferenceHeight;
-                        gameObject.transform.localScale = new Vector3 (gameObject.transform.localScale.x * aRatio, gameObject.transform.localScale.y * aRatio, gameObject.transform.localScale.z * aRatio);
+                        float ratio = initialReferenceHeight / currentReferenceHeight;
+                        gameObject.transform.localScale = new Vector3 (gameObject.transform.localScale.x * ratio, gameObject.transform.localScale.y * ratio, gameObject.transform.localScale.z * ratio);
                     }
                 }
                 return true;
@@ -226,8 +226,8 @@ namespace BelmeZa
         {
             if (m_MultiSprite == null)
             {
-                bool aCondition = Init ();
-                if (false == aCondition)
+                bool initialized = Init ();
+                if (false == initialized)
                     m_Logger.LogFormat ( LogType.Error , "Multisprite initialization failed. AtlasRData: '{0}', AnimRData: '{1}'." , m_AtlasRData , m_AnimRData );
             }                
         }
@@ -424,27 +424,27 @@ namespace BelmeZa
         {
             ValidateInit ();
             
-            MultiSprite aNewSprite = new MultiSprite ();
-            aNewSprite.Init (GetComponent<Renderer> () as MeshRenderer, m_Mesh, aAtlasRData, aTextureRData, aAnimRData);
-            return m_MultiSprite.AttachMultiSprite (aAttachPointPath, aNewSprite);
+            MultiSprite newSprite = new MultiSprite ();
+            newSprite.Init (GetComponent<Renderer> () as MeshRenderer, m_Mesh, aAtlasRData, aTextureRData, aAnimRData);
+            return m_MultiSprite.AttachMultiSprite (aAttachPointPath, newSprite);
         }
 
         public bool AttachMultiSprite (string aAttachPointPath, TextureAtlas aTextureAtlas, RData aAnimRData)
         {
             ValidateInit ();
 
-            MultiSprite aNewSprite = new MultiSprite ();
-            aNewSprite.Init (GetComponent<Renderer> () as MeshRenderer, m_Mesh, aTextureAtlas, aAnimRData);
-            return m_MultiSprite.AttachMultiSprite (aAttachPointPath, aNewSprite);
+            MultiSprite newSprite = new MultiSprite ();
+            newSprite.Init (GetComponent<Renderer> () as MeshRenderer, m_Mesh, aTextureAtlas, aAnimRData);
+            return m_MultiSprite.AttachMultiSprite (aAttachPointPath, newSprite);
         }
 
         public bool AttachMultiSprite(string aAttachPointPath, TextureAtlas aTextureAtlas, AnimInfo aAnimInfo)
         {
             ValidateInit();
 
-            MultiSprite aNewSprite = new MultiSprite();
-            aNewSprite.Init(GetComponent<Renderer>() as MeshRenderer, m_Mesh, aTextureAtlas, aAnimInfo);
-            return m_MultiSprite.AttachMultiSprite(aAttachPointPath, aNewSprite);
+            MultiSprite newSprite = new MultiSprite();
+            newSprite.Init(GetComponent<Renderer>() as MeshRenderer, m_Mesh, aTextureAtlas, aAnimInfo);
+            return m_MultiSprite.AttachMultiSprite(aAttachPointPath, newSprite);
         }
 
         public bool AttachMultiSprite (string aAttachPointPath, Sprite aSprite, Material aMaterial)
@@ -457,9 +457,9 @@ namespace BelmeZa
         {
             ValidateInit();
 
-            Transform aTargetGameObject = aGameObject.transform;
-            aTargetGameObject.ChangeParentExt(this.transform, false);
-            return m_MultiSprite.AttachMultiSprite(aAttachPointPath, new AttachGameObject(aTargetGameObject, aZOffset));
+            Transform targetTransform = aGameObject.transform;
+            targetTransform.ChangeParentExt(this.transform, false);
+            return m_MultiSprite.AttachMultiSprite(aAttachPointPath, new AttachGameObject(targetTransform, aZOffset));
         }
 
         public bool DetachMultiSprite (string aAttachPointPath)

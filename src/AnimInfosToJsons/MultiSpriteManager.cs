@@ -70,12 +70,12 @@ namespace BelmeZa
             yield return aAtlasRData.Load ();
             yield return aTextureRData.Load ();
 
-            TextureAtlas aTextureAtlas = TextureAtlasManager.Instance.GetTextureAtlas (aAtlasRData, aTextureRData, false);
+            TextureAtlas textureAtlas = TextureAtlasManager.Instance.GetTextureAtlas (aAtlasRData, aTextureRData, false);
 
             aAtlasRData.Dispose ();
             aTextureRData.Dispose ();
 
-            AddTextureAtlasToDictionary (aTextureAtlas);
+            AddTextureAtlasToDictionary (textureAtlas);
 
             if (aCompleteCallback != null)
                 aCompleteCallback ();
@@ -88,16 +88,16 @@ namespace BelmeZa
 
         private void AddTextureAtlasToDictionary (TextureAtlas aTextureAtlas)
         {
-            Texture2D aTargetKey = aTextureAtlas.m_Texture;
-            if (m_PreloadedTextureAtlases.ContainsKey (aTargetKey) == false)
-                m_PreloadedTextureAtlases.Add (aTargetKey , aTextureAtlas);
+            Texture2D targetKey = aTextureAtlas.m_Texture;
+            if (m_PreloadedTextureAtlases.ContainsKey (targetKey) == false)
+                m_PreloadedTextureAtlases.Add (targetKey , aTextureAtlas);
         }
 
         private void RemoveTextureAtlasFromDictionary (RData aTextureRData)
         {
-            Texture2D aTargetKey = aTextureRData.target as Texture2D;
-            if (m_PreloadedTextureAtlases.ContainsKey (aTargetKey))
-                m_PreloadedTextureAtlases.Remove (aTargetKey);
+            Texture2D targetKey = aTextureRData.target as Texture2D;
+            if (m_PreloadedTextureAtlases.ContainsKey (targetKey))
+                m_PreloadedTextureAtlases.Remove (targetKey);
         } 
         #endregion
 
@@ -117,11 +117,11 @@ namespace BelmeZa
         {
 			yield return aAnimInfoRData.Load ();
 
-			RData aAnimRData = null;
-			AnimInfo aAnimInfo = AnimInfoManager.Instance.GetAnimInfo (aAnimInfoRData, out aAnimRData);
+			RData animRData = null;
+			AnimInfo animInfo = AnimInfoManager.Instance.GetAnimInfo (aAnimInfoRData, out animRData);
             aAnimInfoRData.Dispose();
 
-            AddAnimInfoToDictionary(aAnimInfoRData, aAnimInfo);
+            AddAnimInfoToDictionary(aAnimInfoRData, animInfo);
 
             if (aCompleteCallback != null)
                 aCompleteCallback ();
