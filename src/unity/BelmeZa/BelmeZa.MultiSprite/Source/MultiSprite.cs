@@ -459,8 +459,8 @@ namespace BelmeZa
 						m_PreCalcBoundary[uvIndex + 2], m_PreCalcBoundary[uvIndex + 3], cell.m_Rotated);
 
 					// Cell offset, pos offset is for calculation of attach point rotation and scale
-					var offsetX = (float)cell.m_OffsetX;
-					var offsetY = (float)cell.m_OffsetY;
+					float offsetX = cell.m_OffsetX;
+					float offsetY = cell.m_OffsetY;
 
 					quad.FastUpdateValue(m_SymbolMatrix, cell.m_Width, cell.m_Height, offsetX + m_PositionOffset.x, offsetY - m_PositionOffset.y);
 
